@@ -28,6 +28,7 @@ using System.Configuration;
 using WdStoryType = Microsoft.Office.Interop.Word.WdStoryType;
 using System.Text.RegularExpressions;
 using Telbeno.Zalsatia.Services.Properties;
+using LmoCitation = Telbeno.Zalsatia.Common.ZalsatiaCitation;
 
 namespace Telbeno.Zalsatia.Services
 {
