@@ -7,7 +7,8 @@ namespace Telbeno.Zalsatia.Services.Tests
   using Telbeno.Zalsatia.Common;
   using Xunit;
 
-  /// <summary>The jobs of ServiceClient and VersionManager that need no server.</summary>
+  /// <summary>The jobs of ServiceClient and VersionManager that need no server (in the stand-in collection only to run in turn with the tests that change the user folder).</summary>
+  [Collection("StandIn")]
   public class ServiceClientOfflineTests
   {
     [Fact]

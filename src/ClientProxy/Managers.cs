@@ -51,6 +51,7 @@ namespace Telbeno.Zalsatia.ClientProxy
         HttpWebResponse errorResponse = ex.Response as HttpWebResponse;
         if (errorResponse != null && (int)errorResponse.StatusCode >= 500)
         {
+          errorResponse.Close();
           throw new ServerException("The data service failed to answer " + uri, ex);
         }
         throw;
