@@ -5,8 +5,20 @@ namespace Telbeno.Zalsatia.Services
   using Telbeno.Zalsatia.Helper;
   using Telbeno.Zalsatia.Logger;
 
+  /// <summary>A WebClient that sends the cookies CookieHelper holds for the request's URI.</summary>
   public class CookieAwareWebClient : System.Net.WebClient
-  { }
+  {
+    protected override System.Net.WebRequest GetWebRequest(Uri address)
+    {
+      System.Net.WebRequest request = base.GetWebRequest(address);
+      System.Net.HttpWebRequest httpRequest = request as System.Net.HttpWebRequest;
+      if (httpRequest != null)
+      {
+        httpRequest.CookieContainer = CookieHelper.GetUriCookieContainer(address);
+      }
+      return request;
+    }
+  }
 
   /// <summary>
   /// Immutable pair of an image identifier and its base64 data.

@@ -1266,6 +1266,7 @@ namespace Telbeno.Zalsatia.Services
                 // configuration holds the new response even when no configuration element came
                 // back.
                 TelbenoVcmConfiguration.Current.LoadConfig(responseXml);
+                this.WriteVersionDataToDisk();
                 bool isConfigUpdateReceived = CheckIfConfigHasUpdated(responseXml);
 
                 // If config is updated reset all preferences

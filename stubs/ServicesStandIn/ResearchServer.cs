@@ -138,14 +138,14 @@ namespace Telbeno.Zalsatia.StandIn
           return Citations(request, response);
         case "/auth/lcarefresh":
         case "/auth/lsarefresh":
-          response.AppendCookie(new Cookie(path == "/auth/lcarefresh" ? "LCAAUTH" : "LSAAUTH", Guid.NewGuid().ToString("N"), "/"));
+          SetCookie(response, path == "/auth/lcarefresh" ? "LCAAUTH" : "LSAAUTH");
           return string.Empty;
         case "/citationservice/citationdata":
           return CitationData(request);
         case "/signin":
           foreach (string name in SessionCookies)
           {
-            response.AppendCookie(new Cookie(name, Guid.NewGuid().ToString("N"), "/"));
+            SetCookie(response, name);
           }
           return "<html><body>Signed in (" + SecurityElementEscape(query["version"]) + ")</body></html>";
         case "/documents":
@@ -154,8 +154,8 @@ namespace Telbeno.Zalsatia.StandIn
           return Delivery(request);
         case "/download":
           Item delivered = Case(query["doc"]);
-          response.StatusCode = delivered == null ? 404 : 200;
-          return delivered == null ? string.Empty : delivered.Text;
+          response.StatusCode = !SignedIn(request) ? 401 : delivered == null ? 404 : 200;
+          return response.StatusCode == 200 ? delivered.Text : string.Empty;
         default:
           if (path.StartsWith("/vcm/", StringComparison.Ordinal))
           {
@@ -303,7 +303,7 @@ namespace Telbeno.Zalsatia.StandIn
     private string CitedDocument(HttpListenerRequest request, HttpListenerResponse response)
     {
       Item item = Case(request.QueryString["q"]);
-      response.StatusCode = SessionCookies.Any(name => request.Cookies[name] == null) ? 401 : item == null ? 404 : 200;
+      response.StatusCode = !SignedIn(request) ? 401 : item == null ? 404 : 200;
       return response.StatusCode == 200 ? "<html><body>" + HttpUtility.HtmlEncode(item.Text) + "</body></html>" : string.Empty;
     }
 
@@ -366,6 +366,18 @@ namespace Telbeno.Zalsatia.StandIn
     #endregion
 
     #region Helpers
+    /// <summary>Sets a session cookie with a new value; added as a header, since Mono's listener sends only the last of its cookies.</summary>
+    private static void SetCookie(HttpListenerResponse response, string name)
+    {
+      response.Headers.Add(HttpResponseHeader.SetCookie, name + "=" + Guid.NewGuid().ToString("N") + "; Path=/");
+    }
+
+    /// <summary>True when the request carries every session cookie that sign-in sets.</summary>
+    private static bool SignedIn(HttpListenerRequest request)
+    {
+      return SessionCookies.All(name => request.Cookies[name] != null);
+    }
+
     private static T Read<T>(HttpListenerRequest request)
     {
       return (T)new DataContractSerializer(typeof(T)).ReadObject(request.InputStream);
