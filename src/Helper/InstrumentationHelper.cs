@@ -4,6 +4,7 @@ namespace Telbeno.Zalsatia.Helper
   using System.Globalization;
   using System.Linq;
   using System.Net;
+  using System.Net.NetworkInformation;
   using System.Reflection;
   using System.Windows.Forms;
   using Telbeno.Zalsatia.Common;
@@ -19,7 +20,8 @@ namespace Telbeno.Zalsatia.Helper
     public static InstrumentationData PrepareInstrumentationData(string functionality, string category, string appType, string details, bool isUserStorageCall = false)
     {
       string hostName = Dns.GetHostName();
-      IPAddress address = Dns.GetHostAddresses(hostName).FirstOrDefault();
+      IPAddress address = NetworkInterface.GetAllNetworkInterfaces().SelectMany(adapter => adapter.GetIPProperties().UnicastAddresses)
+        .Select(unicast => unicast.Address).FirstOrDefault(ip => !IPAddress.IsLoopback(ip));
       Screen screen = Screen.PrimaryScreen;
       return new InstrumentationData
       {
