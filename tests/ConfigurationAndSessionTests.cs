@@ -33,9 +33,6 @@ namespace Telbeno.Zalsatia.Services.Tests
     {
       XDocument received = null;
       Action<object> handler = document => received = (XDocument)document;
-      VersionManager versionManager = VersionManager.Current;
-      // Starts from a version data without a frequency, so the retrieved one is a change.
-      TelbenoVcmConfiguration.Current.LoadConfig("<versionconfig />");
       m_client.GotNewConfigurationEventHandler += handler;
 
       List<string> messages = m_standIn.WhileConfigIsRetrieved(() =>
@@ -48,9 +45,11 @@ namespace Telbeno.Zalsatia.Services.Tests
         Assert.Equal("R0lGODlhAgACAIAAAAAAAP///ywAAAAAAgACAAACAoRRADs=", m_client.GetStringEncodedImage("alert"));
         Assert.Null(m_client.GetStringEncodedImage("note"));
         Assert.Equal("2", (string)XElement.Load(m_userFolder + "VersionData.xml").Element("versionupdate").Attribute("status"));
-        Assert.Equal(VersionStatus.Mandatory, versionManager.CurrentStatus);
+        Assert.Equal(VersionStatus.Mandatory, VersionManager.Current.CurrentStatus);
 
-        // The changed frequency (1 s) started the timer, whose tick shows the notice again.
+        // The second retrieval loads the same frequency (1 s) and starts the timer, whose tick
+        // shows the notice again.
+        m_client.RetrieveConfig(VCMCaller.VsftVcmCaller);
         DispatcherFrame frame = new DispatcherFrame();
         DispatcherTimer stop = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1.6) };
         stop.Tick += (sender, e) => frame.Continue = false;
@@ -60,9 +59,21 @@ namespace Telbeno.Zalsatia.Services.Tests
       });
       m_client.GotNewConfigurationEventHandler -= handler;
 
-      Assert.True(messages.Count >= 2, "the notice was shown " + messages.Count + " times");
+      Assert.True(messages.Count >= 3, "the notice was shown " + messages.Count + " times");
       Assert.All(messages, message => Assert.Equal("This version stops working on 2027-01-31. Please install the update.", message));
       Assert.Equal("100", m_client.ConfigId);
+    }
+
+    [Fact]
+    public void AVcmAnswerThatIsNotXmlIsAConnectionError()
+    {
+      m_standIn.WhileConfigIsRetrieved(() =>
+      {
+        File.WriteAllText(m_userFolder + "VersionConfig.xml", "<versionconfig><vcmurl>http://127.0.0.1:18080/vcm/{0}</vcmurl><VCMProductId>OTHER</VCMProductId></versionconfig>");
+
+        Assert.Throws<TelbenoServiceException>(() => m_client.RetrieveConfig(VCMCaller.StartupVcmCaller));
+        Assert.Equal("100", (string)XElement.Load(m_userFolder + "Config.xml").Attribute("Id"));
+      });
     }
 
     [Fact]

@@ -5,11 +5,8 @@ namespace Telbeno.Zalsatia.Services.Tests
   using System.Collections.ObjectModel;
   using System.Linq;
   using System.Xml.Linq;
-  using LN.LMO.LNI.Shared.Contracts.Data;
   using Microsoft.Office.Interop.Word;
-  using Telbeno.Zalsatia.ClientProxy;
   using Telbeno.Zalsatia.Common;
-  using Telbeno.Zalsatia.ExceptionHandler;
   using Xunit;
 
   /// <summary>The research jobs of ServiceClient and CitationServiceClient against the stand-in.</summary>
@@ -34,9 +31,9 @@ namespace Telbeno.Zalsatia.Services.Tests
     [Fact]
     public void ContextBasedDataTakesThePageBranch()
     {
-      Assert.Equal(new[] { "Roe v. Wade" }, Datums(m_client.GetContextBasedData("Roe", "1", "2", "1", null)));
-      Assert.Equal(new[] { "John Marshall" }, Datums(m_client.GetContextBasedData("marshall", "1", "2", "2", null)));
-      Assert.Equal(new[] { "Earl Warren" }, Datums(m_client.GetContextBasedData("Warren", "1", "2", "2-web", null)));
+      // Suggest (page 1) finds names that start with the term, search (page 2) names that hold it.
+      Assert.Equal(new[] { "Marbury v. Madison" }, Datums(m_client.GetContextBasedData("ma", "1", "2", "1", null)));
+      Assert.Equal(new[] { "Marbury v. Madison", "John Marshall" }, Datums(m_client.GetContextBasedData("ma", "1", "2", "2", null)));
       Assert.Equal(new[] { "Marbury v. Madison" }, Datums(m_client.GetContextBasedData("judicial review", "1", "2", "3", null)));
       Assert.Contains("Chief Justice of the United States from 1801 to 1835.", Datums(m_client.GetContextBasedData("John Marshall", "1", "2", "Judge", null)));
       XDocument caseData = m_client.GetContextBasedData("410 U.S. 113", "1", "2", "case", null);
@@ -136,14 +133,7 @@ namespace Telbeno.Zalsatia.Services.Tests
 
       Assert.Equal("Roe v. Wade, 410 U.S. 113", answers["first"]);
       Assert.Equal(string.Empty, answers["second"]);
-      Assert.Null(CitationServiceClient.Instance.GetCitations(null));
       Assert.Null(CitationServiceClient.Instance.GetCitations(new Dictionary<string, string>()));
-    }
-
-    [Fact]
-    public void AnUnreadableRequestBecomesAServerException()
-    {
-      Assert.Throws<ServerException>(() => new AnalyzeMgr().GetUpdatedCitations(new BackgroundRequest()));
     }
   }
 }

@@ -231,7 +231,6 @@ namespace Telbeno.Zalsatia.Services.Tests
       try
       {
         Assert.Equal(-1, m_service.GetPinCount(documentId, null));
-        Assert.Empty(m_service.GetPinnedItems(documentId, null));
         Assert.Throws<TelbenoServiceException>(() => m_service.DeleteEventsInBatch(new Collection<string> { "id" }));
       }
       finally

@@ -2,7 +2,9 @@ namespace Telbeno.Zalsatia.Common
 {
   using System;
   using System.IO;
+  using System.Xml;
   using System.Xml.Linq;
+  using Telbeno.Zalsatia.Logger;
   using Telbeno.Zalsatia.Services;
 
   /// <summary>
@@ -45,12 +47,12 @@ namespace Telbeno.Zalsatia.Common
     #endregion
 
     #region Events
-    /// <summary>Raised when a load changes the dialog frequency.</summary>
+    /// <summary>Raised on each load whose versionupdate carries a dialog frequency, changed or not.</summary>
     public event Action<object> VersionDialogFrequencyChanged;
     #endregion
 
     #region Public Methods
-    /// <summary>Loads a VCM answer whose root is versionconfig; empty input is ignored.</summary>
+    /// <summary>Loads a VCM answer whose root is versionconfig; empty input, or input that is not XML, is ignored.</summary>
     public void LoadConfig(string vcmResponseXml)
     {
       if (string.IsNullOrWhiteSpace(vcmResponseXml))
@@ -58,19 +60,26 @@ namespace Telbeno.Zalsatia.Common
         return;
       }
 
-      XElement root = XElement.Parse(vcmResponseXml);
+      XElement root;
+      try
+      {
+        root = XElement.Parse(vcmResponseXml);
+      }
+      catch (XmlException ex)
+      {
+        // Not version data (a sign-in page, or a literal "Not Modified"): what is held stays.
+        AddInTrace.WriteException(ex);
+        return;
+      }
       VersionUpdate = root.Element("versionupdate");
       VersionUpdateData = root.Element("versionupdatedata");
       ConfigLoaded = true;
 
-      int frequency = VersionUpdate == null ? 0 : (int?)VersionUpdate.Element("dialogfrequency") ?? 0;
-      if (frequency != DisplayDialogFrequency)
+      XElement frequency = VersionUpdate == null ? null : VersionUpdate.Element("dialogfrequency");
+      DisplayDialogFrequency = (int?)frequency ?? 0;
+      if (frequency != null && VersionDialogFrequencyChanged != null)
       {
-        DisplayDialogFrequency = frequency;
-        if (VersionDialogFrequencyChanged != null)
-        {
-          VersionDialogFrequencyChanged(this);
-        }
+        VersionDialogFrequencyChanged(this);
       }
     }
 

@@ -345,11 +345,16 @@ namespace Telbeno.Zalsatia.StandIn
 
     /// <summary>
     /// The version data and configuration; mandatory (2) when the request's LNI version is below the
-    /// data file's minimum, else proceed (1). Answers 304 when If-None-Match is the current ETag.
+    /// data file's minimum, else proceed (1). Answers 304 when If-None-Match is the current ETag, and
+    /// a plain-text error for a product id that the data file does not name.
     /// </summary>
     private string Vcm(HttpListenerRequest request, HttpListenerResponse response)
     {
       VCMData vcm = Read<VCMData>(request);
+      if (vcm.ProductId != (string)m_data.Element("versionconfig").Attribute("productid"))
+      {
+        return "Unknown product " + vcm.ProductId;
+      }
       XElement versionConfig = new XElement(m_data.Element("versionconfig"));
       versionConfig.RemoveAttributes();
       int status = new Version(vcm.LNIVersion) < new Version((string)m_data.Element("versionconfig").Attribute("minimumlniversion")) ? 2 : 1;
