@@ -69,7 +69,8 @@ namespace Telbeno.Zalsatia.Services.Tests
     {
       m_standIn.WhileConfigIsRetrieved(() =>
       {
-        File.WriteAllText(m_userFolder + "VersionConfig.xml", "<versionconfig><vcmurl>http://127.0.0.1:18080/vcm/{0}</vcmurl><VCMProductId>OTHER</VCMProductId></versionconfig>");
+        string versionConfigPath = m_userFolder + "VersionConfig.xml";
+        File.WriteAllText(versionConfigPath, File.ReadAllText(versionConfigPath).Replace(">ZALSATIA<", ">OTHER<"));
 
         Assert.Throws<TelbenoServiceException>(() => m_client.RetrieveConfig(VCMCaller.StartupVcmCaller));
         Assert.Equal("100", (string)XElement.Load(m_userFolder + "Config.xml").Attribute("Id"));
