@@ -87,9 +87,7 @@ namespace Telbeno.Zalsatia.Services
             }
         }
         /// <summary>
-        /// Returns null for null or empty input. On any failure after encryption it returns the
-        /// encrypted terms, not the plaintext input, so callers cannot tell a failed call from a
-        /// reply by type alone.
+        /// Returns null for null or empty input, and on any failure of the call.
         /// </summary>
         public Dictionary<string, string> GetCitations(Dictionary<string, string> searchTearms)
         {
@@ -104,7 +102,7 @@ namespace Telbeno.Zalsatia.Services
             {
                 Uri cookieUri = null;
                 // With an unconfigured endpoint this receives null, which throws and is logged, so
-                // the method returns the encrypted terms.
+                // the method returns null.
                 HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(m_citationDataUri);
 
                 webRequest.Method = "POST";
@@ -154,6 +152,7 @@ namespace Telbeno.Zalsatia.Services
             catch (Exception ex)
             {
                 AddInTrace.WriteException(ex);
+                searchTearms = null;
             }
             return searchTearms;
         }

@@ -58,7 +58,7 @@ namespace Telbeno.Zalsatia.Services
         {
             // The trace listener is added only when running in that task pane process; elsewhere
             // tracing keeps its existing listeners.
-            if (Process.GetCurrentProcess().ProcessName.Equals("OfficeTaskPaneUIService.exe"))
+            if (Process.GetCurrentProcess().ProcessName.Equals("OfficeTaskPaneUIService"))
             {
                 // OpenOrCreate keeps an existing log and opens it at the start, so new output
                 // overwrites earlier content from the beginning.
@@ -287,9 +287,9 @@ namespace Telbeno.Zalsatia.Services
 
             foreach (var pin in pins)
             {
-                // EventSignalID must be a numeric string here; Int32.Parse throws on empty or
-                // non-numeric text, and the exception leaves this method.
-                citations.Add(new Common.ZalsatiaCitation { CitationUniqueText = pin.EventCitation, Signal = (Common.CitationSignal)Int32.Parse(pin.EventSignalID) });
+                // An empty EventSignalID counts as 0, as the XML writer writes it; Int32.Parse
+                // throws on non-numeric text, and the exception leaves this method.
+                citations.Add(new Common.ZalsatiaCitation { CitationUniqueText = pin.EventCitation, Signal = (Common.CitationSignal)(string.IsNullOrEmpty(pin.EventSignalID) ? 0 : Int32.Parse(pin.EventSignalID)) });
             }
 
             try
@@ -621,10 +621,10 @@ namespace Telbeno.Zalsatia.Services
             zalsatiaEvent.EventActionParameter = arguments.ActionParameter;
             zalsatiaEvent.EventActionParameterType = arguments.ActionType.ToString();
             // Here EventCitation takes the display text, unlike ConvertToEventList, which stores
-            // the unique text.
-            zalsatiaEvent.EventCitation = arguments.Citation.CitationDisplayText;
-            // Citation and its CitationPermaUrl are dereferenced without checks.
-            zalsatiaEvent.EventCitationUrl = arguments.Citation.CitationPermaUrl.AbsoluteUri;
+            // the unique text. An event with no citation sends both as empty, as ConvertToEventList
+            // does; a citation's CitationPermaUrl is dereferenced without a check.
+            zalsatiaEvent.EventCitation = arguments.Citation == null ? string.Empty : arguments.Citation.CitationDisplayText;
+            zalsatiaEvent.EventCitationUrl = arguments.Citation == null ? string.Empty : arguments.Citation.CitationPermaUrl.AbsoluteUri;
             zalsatiaEvent.EventCurrentSignal = arguments.Signal.ToString();
             zalsatiaEvent.EventDateTime = arguments.EventDateTime;
             zalsatiaEvent.EventDocument = arguments.DocumentId.ToString();
@@ -733,14 +733,17 @@ namespace Telbeno.Zalsatia.Services
                 try
                 {
                     // Reads pages of 15 until the number collected equals the count from
-                    // GetPinCount. pageNum is pre-incremented, so the first request is page 1. For
-                    // example, 32 pins take pages 1, 2 and 3 (15 + 15 + 2).
+                    // GetPinCount, or a page comes back empty. pageNum is pre-incremented, so the
+                    // first request is page 1. For example, 32 pins take pages 1, 2 and 3
+                    // (15 + 15 + 2).
                     while (pins.Count != totalCount)
                     {
                         // The user id is lower-cased for the page request only; the count request
                         // above used it as given.
                         List<ZalsatiaPinnedItem> items = proxy.GetAllPinnedItemsForAZalsatiaDocument(m_IsLocal, userId.ToLower(CultureInfo.CurrentCulture), docId.ToString(), 15, ++pageNum, ref count, string.Empty);
 
+                        if (items.Count == 0)
+                            break;
                         pins.InsertRange(pins.Count, items);
                     }
                     m_isConnected = true;
@@ -786,11 +789,13 @@ namespace Telbeno.Zalsatia.Services
                 try
                 {
                     // Same paging rule as the other overload: pages of 15, starting at page 1,
-                    // until the total from GetPinCount is reached.
+                    // until the total from GetPinCount is reached or a page comes back empty.
                     while (pins.Count != totalCount)
                     {
                         List<ZalsatiaPinnedItem> items = proxy.GetAllPinnedItemsForAZalsatiaDocument(m_IsLocal, userId.ToLower(CultureInfo.CurrentCulture), docId.ToString(), 15, ++pageNum, ref count, string.Empty);
 
+                        if (items.Count == 0)
+                            break;
                         pins.InsertRange(pins.Count, items);
                     }
                     m_isConnected = true;
@@ -1233,6 +1238,7 @@ namespace Telbeno.Zalsatia.Services
                 catch (EndpointNotFoundException e)
                 {
                     AddInTrace.WriteException(e);
+                    service.Abort();
                     // An unreachable endpoint is only logged here; the connected flag is returned
                     // unchanged.
                     return m_isConnected;
@@ -1240,6 +1246,7 @@ namespace Telbeno.Zalsatia.Services
                 catch (Exception e)
                 {
                     AddInTrace.WriteException(e);
+                    service.Abort();
                     throw new Telbeno.Zalsatia.ExceptionHandler.TelbenoServiceException(e);
                 }
             }

@@ -426,7 +426,12 @@ namespace Telbeno.Zalsatia.Services
                 // its request has succeeded or failed.
                 foreach (var item in _doneEvents)
                 {
-                    item.WaitOne();
+                    // An event is null when a failure came before its request was queued.
+                    if (item != null)
+                    {
+                        item.WaitOne();
+                        item.Close();
+                    }
                 }
             }
             if (m_citationDocuments != null)
@@ -610,7 +615,7 @@ namespace Telbeno.Zalsatia.Services
                         entityRequest.Display = CommonFunctions.RemoveDiacritics(searchText);
                         entityRequest.AppId = appId;
                         entityRequest.JurisdictionId = jurisdictionId;
-                        entityRequest.Instrumentationdata = populateInstrumentationData(InstrumentationFunctionality.reload.ToString());
+                        entityRequest.Instrumentationdata = populateInstrumentationData("background");
                         if (page == "case")
                         {
                             entityRequest.CitationFlag = "True";
@@ -638,7 +643,7 @@ namespace Telbeno.Zalsatia.Services
                     entityRequest.JurisdictionId = jurisdictionId;
                     entityRequest.CitationFlag = "True";
                     entityRequest.EntityType = page;
-                    entityRequest.Instrumentationdata = populateInstrumentationData(InstrumentationFunctionality.reload.ToString());
+                    entityRequest.Instrumentationdata = populateInstrumentationData("background");
 
                     AnalyzeMgr analyzeMgr = new AnalyzeMgr();
                     result = analyzeMgr.GetBackgroundData(entityRequest);
@@ -1139,6 +1144,7 @@ namespace Telbeno.Zalsatia.Services
                 StreamReader reader = new StreamReader(respStream, Encoding.UTF8);
 
                 responseStr = reader.ReadToEnd();
+                httpResp.Close();
             }
             catch (System.SystemException sysEx)
             {
@@ -1164,6 +1170,7 @@ namespace Telbeno.Zalsatia.Services
                 Stream respStream = httpResp.GetResponseStream();
                 StreamReader reader = new StreamReader(respStream, Encoding.UTF8);
                 responseStr = reader.ReadToEnd();
+                httpResp.Close();
             }
             catch (System.SystemException ex)
             {
@@ -1243,19 +1250,20 @@ namespace Telbeno.Zalsatia.Services
                 bool retry = false;
 
                 // For the startup caller, a response that reports no modification clears the ETag
-                // to "0" and sends the request again, so the server has no cached tag to match and
-                // returns the full configuration. The retry flag is cleared at the top of each
-                // pass, so the request repeats for as long as the startup call sees no
-                // modification.
+                // to "0" and sends the request again, once, so the server has no cached tag to
+                // match and returns the full configuration.
                 do
                 {
-                    retry = false;
                     // Get the configuration and version data via VCM.
                     responseXml = this.HttpGetOfficeConfig(out isModified);
                     if (caller == VCMCaller.StartupVcmCaller && !isModified && !retry)
                     {
                         m_ETagId = "0";
                         retry = true;
+                    }
+                    else
+                    {
+                        retry = false;
                     }
 
                 } while (retry == true);
@@ -1623,6 +1631,7 @@ namespace Telbeno.Zalsatia.Services
                     Stream respStream = resp.GetResponseStream();
                     StreamReader reader = new StreamReader(respStream, Encoding.UTF8);
                     resultXml = reader.ReadToEnd();
+                    resp.Close();
                 }
                 AddInTrace.WriteLine("Result:" + resultXml);
                 return resultXml;
@@ -1731,7 +1740,12 @@ namespace Telbeno.Zalsatia.Services
             {
                 authRefreshReq.CookieContainer = _cookieContainer;
             }
+            else
+            {
+                authRefreshReq.CookieContainer = new CookieContainer();
+            }
             HttpWebResponse authRefreshResp = authRefreshReq.GetResponse() as HttpWebResponse;
+            authRefreshResp.Close();
             m_cookieCollection = new CookieCollection();
             foreach (Cookie cookie in authRefreshReq.CookieContainer.GetCookies(new Uri(TelbenoConfiguration.TelbenoConfigurationInstance.BaseUrl + TelbenoConfiguration.TelbenoConfigurationInstance.GetSingleValue("AuthCookieDomainUrl"))))
             {
@@ -1796,6 +1810,7 @@ namespace Telbeno.Zalsatia.Services
                     if (resp == null)
                         return null;
                     result = ReadResponseFromResponseStream(resp.GetResponseStream());
+                    resp.Close();
                     AddInTrace.WriteLine("Result: " + result);
                     // An empty body, or a body whose root element is "error", counts as a failed
                     // call even with status 200. A body that is not XML makes XDocument.Parse
@@ -2087,7 +2102,7 @@ namespace Telbeno.Zalsatia.Services
                                 WordStoryType = (WdStoryType)Enum.Parse(typeof(WdStoryType), dtCite.Story)
                             };
 
-                        citation = CreateCitation(telbenoDoc, citationBuilder, cite, storyType);
+                        citation = CreateCitation(telbenoDoc, citationBuilder, cite, storyType, dtCite);
                         citations.Add(citation);
                         ExtractCitationURLS(cite, citation, caseUrlId, shepUrlId);
                     }

@@ -5,6 +5,8 @@ namespace Telbeno.Zalsatia.Services.Tests
   using System.IO;
   using System.Linq;
   using System.Net;
+  using System.Reflection;
+  using System.Threading;
   using System.Windows.Threading;
   using System.Xml.Linq;
   using Telbeno.Zalsatia.Common;
@@ -78,6 +80,45 @@ namespace Telbeno.Zalsatia.Services.Tests
     }
 
     [Fact]
+    public void AStartupRetrievalThatMeetsServerErrorsAsksTwice()
+    {
+      // In the stand-in's place, a VCM that answers each request with a server error and stops
+      // listening after ten.
+      int requests = 0;
+      m_standIn.Stop();
+      HttpListener vcm = new HttpListener();
+      vcm.Prefixes.Add("http://127.0.0.1:18080/vcm/");
+      vcm.Start();
+      new Thread(() =>
+      {
+        try
+        {
+          for (; requests < 10; requests++)
+          {
+            HttpListenerResponse response = vcm.GetContext().Response;
+            response.StatusCode = 500;
+            response.Close();
+          }
+          vcm.Stop();
+        }
+        catch (HttpListenerException)
+        {
+        }
+      }) { IsBackground = true }.Start();
+      try
+      {
+        m_standIn.WhileConfigIsRetrieved(() => m_client.RetrieveConfig(VCMCaller.StartupVcmCaller));
+      }
+      finally
+      {
+        vcm.Close();
+        m_standIn.Start();
+      }
+
+      Assert.Equal(2, requests);
+    }
+
+    [Fact]
     public void PreferencesNeedTheCurrentConfigurationId()
     {
       const string location = "http://127.0.0.1:18080/lsa/preferences?user=jdoe";
@@ -105,6 +146,19 @@ namespace Telbeno.Zalsatia.Services.Tests
       Assert.Equal(new[] { "first", "second" }, documents.Keys.OrderBy(key => key));
       Assert.Contains("held that the Constitution protects a right to privacy", documents["first"]);
       Assert.Contains("judicial review & the duty of the courts", documents["second"]);
+
+      // A connection limit that is not a number fails before any request is queued.
+      XDocument settings = (XDocument)typeof(TelbenoConfiguration).GetField("m_settings", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(TelbenoConfiguration.TelbenoConfigurationInstance);
+      XElement limit = settings.Descendants("add").Single(add => (string)add.Attribute("key") == "DefaultConnectionLimit");
+      limit.SetAttributeValue("value", "ten");
+      try
+      {
+        Assert.Empty(m_client.GetCitedDocuments(new Dictionary<string, string> { { "first", "Roe" } }));
+      }
+      finally
+      {
+        limit.SetAttributeValue("value", "10");
+      }
     }
 
     [Fact]

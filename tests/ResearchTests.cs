@@ -64,12 +64,13 @@ namespace Telbeno.Zalsatia.Services.Tests
       Assert.Equal(new[] { "Earl Warren" }, merged.Descendants("ln-entity").Select(entity => (string)entity.Attribute("display")));
       List<DTCitations> tracked = new List<DTCitations>
       {
-        new DTCitations { Start = 16, End = 28, Story = "wdMainTextStory" },
+        new DTCitations { Start = 16, End = 28, Story = "wdMainTextStory", FullText = "Roe v. Wade, 410 U.S. 113 (1973)" },
         new DTCitations { Start = 0, End = 3, Story = "wdFootnotesStory" },
         new DTCitations { Start = 3, End = 13, Story = "wdFootnotesStory" }
       };
       Context context = m_client.Analyze(merged.ToString(), new Context(), new TelbenoDocument(new StoryType[0]), tracked);
       Assert.Equal(new[] { "wdMainTextStory", "wdFootnotesStory" }, context.Citations.Cast<Citation>().Select(c => c.Offsets.Single().WordStoryType.WordStoryType.ToString()));
+      Assert.Equal(new[] { "Roe v. Wade, 410 U.S. 113 (1973)", string.Empty }, context.Citations.Cast<Citation>().Select(c => c.GetCitedDocsFullText));
     }
 
     [Fact]

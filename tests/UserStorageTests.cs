@@ -3,6 +3,7 @@ namespace Telbeno.Zalsatia.Services.Tests
   using System;
   using System.Collections.Generic;
   using System.Collections.ObjectModel;
+  using System.Globalization;
   using System.IO;
   using System.Linq;
   using System.Threading;
@@ -55,6 +56,24 @@ namespace Telbeno.Zalsatia.Services.Tests
         EventId = Guid.NewGuid(),
         Arguments = new ZalsatiaEventArguments { ActionPerformed = action, ActionType = type, ActionParameter = parameter, DocumentId = documentId, EventDateTime = DateTime.Now, EventTag = "tag", PinNotes = string.Empty }
       };
+    }
+
+    /// <summary>Runs the action with another user signed in, then puts the shipped preferences back.</summary>
+    private static void AsUser(string userId, Action action)
+    {
+      string preferencesPath = TelbenoConfiguration.TelbenoConfigurationInstance.TelbenoUserFolderPath + "Preferences.xml";
+      string preferences = File.ReadAllText(preferencesPath);
+      File.WriteAllText(preferencesPath, preferences.Replace("<TelbenoUserId>jdoe</TelbenoUserId>", "<TelbenoUserId>" + userId + "</TelbenoUserId>"));
+      try
+      {
+        Preferences.Current.ResetPreferences();
+        action();
+      }
+      finally
+      {
+        File.WriteAllText(preferencesPath, preferences);
+        Preferences.Current.ResetPreferences();
+      }
     }
 
     /// <summary>Waits for the asynchronous insert until the document's trail holds the count of events.</summary>
@@ -121,6 +140,20 @@ namespace Telbeno.Zalsatia.Services.Tests
       Collection<PinnedItem> pins = m_service.GetPinnedItems(documentId, null);
 
       Assert.Equal(Enumerable.Range(0, 17).Select(i => "Case " + i), pins.Select(pin => pin.Title));
+
+      // Under a Turkish culture the pages are asked for "jım", who holds none of the pins that
+      // the count for "JIM" found; both listings still end.
+      AsUser("JIM", () =>
+      {
+        m_service.PinItem(NewPin(documentId, "Case 17"));
+        Thread listing = new Thread(() =>
+        {
+          m_service.GetPinnedItems(documentId, null);
+          m_service.GetPinnedItems(documentId, null, new Collection<PinnedItem>());
+        }) { CurrentCulture = new CultureInfo("tr-TR"), IsBackground = true };
+        listing.Start();
+        Assert.True(listing.Join(TimeSpan.FromSeconds(30)), "the listing did not end");
+      });
     }
 
     [Fact]
@@ -198,7 +231,11 @@ namespace Telbeno.Zalsatia.Services.Tests
 
       citation.Arguments.IsDeleted = true;
       Assert.Equal(0, m_service.UpdateEvent(citation.EventId, citation.Arguments));
-      Assert.Equal(new[] { "Init", "Navigate" }, XDocument.Parse(m_service.GetActiveEventXml(documentId)).Descendants("ActionPerformed").Select(e => e.Value));
+      link.Arguments.PinNotes = "Court closed";
+      Assert.Equal(0, m_service.UpdateEvent(link.EventId, link.Arguments));
+      XDocument active = XDocument.Parse(m_service.GetActiveEventXml(documentId));
+      Assert.Equal(new[] { "Init", "Navigate" }, active.Descendants("ActionPerformed").Select(e => e.Value));
+      Assert.Equal("Court closed", (string)active.Root.Elements("Event").Last().Element("Notes"));
 
       Assert.Equal(0, m_service.DeleteEvent(link.EventId));
       Assert.Equal(2, WaitForEvents(documentId, 2).Root.Elements("Event").Count());
@@ -232,6 +269,7 @@ namespace Telbeno.Zalsatia.Services.Tests
       {
         Assert.Equal(-1, m_service.GetPinCount(documentId, null));
         Assert.Throws<TelbenoServiceException>(() => m_service.DeleteEventsInBatch(new Collection<string> { "id" }));
+        Assert.Null(CitationServiceClient.Instance.GetCitations(new Dictionary<string, string> { { "first", "Roe v. Wade" } }));
       }
       finally
       {
@@ -239,20 +277,11 @@ namespace Telbeno.Zalsatia.Services.Tests
       }
 
       m_service.PinItem(NewPin(documentId, "Roe v. Wade"));
-      string preferencesPath = TelbenoConfiguration.TelbenoConfigurationInstance.TelbenoUserFolderPath + "Preferences.xml";
-      string preferences = File.ReadAllText(preferencesPath);
-      File.WriteAllText(preferencesPath, preferences.Replace("<TelbenoUserId>jdoe</TelbenoUserId>", "<TelbenoUserId>None</TelbenoUserId>"));
-      try
+      AsUser("None", () =>
       {
-        Preferences.Current.ResetPreferences();
         Assert.Empty(m_service.GetPinnedItems(documentId, null));
         Assert.Equal(0, m_service.GetPinCount(documentId, null));
-      }
-      finally
-      {
-        File.WriteAllText(preferencesPath, preferences);
-        Preferences.Current.ResetPreferences();
-      }
+      });
     }
   }
 }
