@@ -1375,9 +1375,12 @@ namespace Telbeno.Zalsatia.Services
                     List<ZalsatiaEvent> events = new List<ZalsatiaEvent>();
                     do
                     {
-                        // Pages of 20 starting at page 1. The do-while guarantees one request,
-                        // which sets totalCount. For example, 45 events take pages 1 to 3.
+                        // Pages of 20 starting at page 1, until the count is reached or a page
+                        // comes back empty. The do-while guarantees one request, which sets
+                        // totalCount. For example, 45 events take pages 1 to 3.
                         List<ZalsatiaEvent> events1 = proxy.GetEvents(m_IsLocal, userId, docId.ToString(), 20, ++pageNumber, ref totalCount, string.Empty);
+                        if (events1.Count == 0)
+                            break;
                         events.InsertRange(events.Count, events1);
                     }
                     while (events.Count != totalCount);
@@ -1424,6 +1427,8 @@ namespace Telbeno.Zalsatia.Services
                         // Active events are read in pages of 1000 using the same count-matching
                         // rule.
                         List<ZalsatiaEvent> events1 = proxy.GetActiveEvents(m_IsLocal, userId, documentId.ToString(), 1000, ++pageNumber, ref totalCount, string.Empty);
+                        if (events1.Count == 0)
+                            break;
                         events.InsertRange(events.Count, events1);
                     }
                     while (events.Count != totalCount);
