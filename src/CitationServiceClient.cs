@@ -73,12 +73,12 @@ namespace Telbeno.Zalsatia.Services
         {
             try
             {
-                var searchTearms = new Dictionary<string, string>();
+                var searchTerms = new Dictionary<string, string>();
                 foreach (string key in message.Keys)
                 {
-                    searchTearms.Add(CommonFunctions.Encrypt(key), CommonFunctions.Encrypt(message[key]));
+                    searchTerms.Add(CommonFunctions.Encrypt(key), CommonFunctions.Encrypt(message[key]));
                 }
-                return searchTearms;
+                return searchTerms;
             }
             catch (Exception ex)
             {
@@ -89,15 +89,15 @@ namespace Telbeno.Zalsatia.Services
         /// <summary>
         /// Returns null for null or empty input, and on any failure of the call.
         /// </summary>
-        public Dictionary<string, string> GetCitations(Dictionary<string, string> searchTearms)
+        public Dictionary<string, string> GetCitations(Dictionary<string, string> searchTerms)
         {
-            if (searchTearms == null || searchTearms.Keys.Count == 0)
+            if (searchTerms == null || searchTerms.Keys.Count == 0)
             {
                 return null;
             }
             // If encryption fails this becomes null, and the GetType call below throws into the
             // catch, so the method returns null.
-            searchTearms = Encrypt(searchTearms);
+            searchTerms = Encrypt(searchTerms);
             try
             {
                 Uri cookieUri = null;
@@ -113,14 +113,14 @@ namespace Telbeno.Zalsatia.Services
 
                 // This sets a process-wide callback, affecting every HTTPS request in the process,
                 // not only this one.
-                ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(CustomXertificateValidation);
+                ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(CustomCertificateValidation);
 
                 // The same serializer writes the request and reads the response, so the reply must
                 // also be a JSON string-to-string dictionary.
-                DataContractJsonSerializer serializer = new DataContractJsonSerializer(searchTearms.GetType());
+                DataContractJsonSerializer serializer = new DataContractJsonSerializer(searchTerms.GetType());
                 using (var ms = new MemoryStream())
                 {
-                    serializer.WriteObject(ms, searchTearms);
+                    serializer.WriteObject(ms, searchTerms);
                     var data = ms.ToArray();
                     // Cookies are stored per scheme, host and port only, so every path on the
                     // service shares one session.
@@ -144,7 +144,7 @@ namespace Telbeno.Zalsatia.Services
                             // same session.
                             CookieHelper.SetCookies(cookieUri, webResponse.Cookies);
                         }
-                        searchTearms = serializer.ReadObject(resStream) as Dictionary<string, string>;
+                        searchTerms = serializer.ReadObject(resStream) as Dictionary<string, string>;
                     }
                 }
                 webRequest = null;
@@ -152,16 +152,16 @@ namespace Telbeno.Zalsatia.Services
             catch (Exception ex)
             {
                 AddInTrace.WriteException(ex);
-                searchTearms = null;
+                searchTerms = null;
             }
-            return searchTearms;
+            return searchTerms;
         }
 
         /// <summary>
         /// Accepts the certificate only when there are no policy errors, which matches default
         /// validation.
         /// </summary>
-        private static bool CustomXertificateValidation(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors error)
+        private static bool CustomCertificateValidation(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors error)
         {
             try
             {

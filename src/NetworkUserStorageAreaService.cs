@@ -105,7 +105,7 @@ namespace Telbeno.Zalsatia.Services
         /// Would compare a citation in a list of pins to the citations in the new incoming list of pins and copy the 
         /// signals and "HasChanged" strigns from the existing citation to the new citation
         /// </summary>
-        private static void RetainExistigShepSignalChange(Collection<Common.PinnedItem> existingPins, Collection<Common.PinnedItem> newPins)
+        private static void RetainExistingShepSignalChange(Collection<Common.PinnedItem> existingPins, Collection<Common.PinnedItem> newPins)
         {
             // Pairs each incoming pin with the existing pin of the same PinId, keeping only pairs
             // whose existing citation was already flagged HasChanged. Incoming pins with no match
@@ -818,7 +818,7 @@ namespace Telbeno.Zalsatia.Services
             // already shown so they are not lost on refresh.
             if (!shepSignalChangeRequired)
             {
-                RetainExistigShepSignalChange(existingPins, result);
+                RetainExistingShepSignalChange(existingPins, result);
             }
             return result;
         }
@@ -1378,10 +1378,10 @@ namespace Telbeno.Zalsatia.Services
                         // Pages of 20 starting at page 1, until the count is reached or a page
                         // comes back empty. The do-while guarantees one request, which sets
                         // totalCount. For example, 45 events take pages 1 to 3.
-                        List<ZalsatiaEvent> events1 = proxy.GetEvents(m_IsLocal, userId, docId.ToString(), 20, ++pageNumber, ref totalCount, string.Empty);
-                        if (events1.Count == 0)
+                        List<ZalsatiaEvent> pageEvents = proxy.GetEvents(m_IsLocal, userId, docId.ToString(), 20, ++pageNumber, ref totalCount, string.Empty);
+                        if (pageEvents.Count == 0)
                             break;
-                        events.InsertRange(events.Count, events1);
+                        events.InsertRange(events.Count, pageEvents);
                     }
                     while (events.Count != totalCount);
 
@@ -1426,10 +1426,10 @@ namespace Telbeno.Zalsatia.Services
                     {
                         // Active events are read in pages of 1000 using the same count-matching
                         // rule.
-                        List<ZalsatiaEvent> events1 = proxy.GetActiveEvents(m_IsLocal, userId, documentId.ToString(), 1000, ++pageNumber, ref totalCount, string.Empty);
-                        if (events1.Count == 0)
+                        List<ZalsatiaEvent> pageEvents = proxy.GetActiveEvents(m_IsLocal, userId, documentId.ToString(), 1000, ++pageNumber, ref totalCount, string.Empty);
+                        if (pageEvents.Count == 0)
                             break;
-                        events.InsertRange(events.Count, events1);
+                        events.InsertRange(events.Count, pageEvents);
                     }
                     while (events.Count != totalCount);
 

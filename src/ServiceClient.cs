@@ -381,12 +381,12 @@ namespace Telbeno.Zalsatia.Services
                 ServicePointManager.DefaultConnectionLimit = defaultconnectionlimit;
                 ServicePointManager.MaxServicePointIdleTime = Convert.ToInt32(TelbenoConfiguration.TelbenoConfigurationInstance.GetSingleValue("MaxServicePointIdleTime"));
                 TargetServerResponseTime = Convert.ToInt32(TelbenoConfiguration.TelbenoConfigurationInstance.GetSingleValue("TargetServerResponseTime"));
-                int w, iocpMax;
-                ThreadPool.GetMinThreads(out w, out iocpMax);
+                int minWorkerThreads, minCompletionPortThreads;
+                ThreadPool.GetMinThreads(out minWorkerThreads, out minCompletionPortThreads);
                 // Raising the minimum worker threads to the request count lets every queued
                 // request start at once instead of waiting for the pool to grow. The I/O
                 // completion minimum keeps its current value.
-                ThreadPool.SetMinThreads(Counter, iocpMax);
+                ThreadPool.SetMinThreads(Counter, minCompletionPortThreads);
                 int evtCounter = 0;
 
                 foreach (KeyValuePair<string, string> entitySearchterm in citationSearchTerms)
@@ -2206,8 +2206,8 @@ namespace Telbeno.Zalsatia.Services
                                                             where node.Attribute("Id").Value == shepUrlId
                                                             select node;
 
-                XElement shepardsIterator = getShepardsIterator.First();
-                citation.ShepardReportUrl = shepardsIterator.Value;
+                XElement shepardsElement = getShepardsIterator.First();
+                citation.ShepardReportUrl = shepardsElement.Value;
             }
         }
 

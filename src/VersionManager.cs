@@ -106,7 +106,7 @@
     /// <summary>
     /// Creates, adjusts and starts the timer that displays the dialog at the configured frequency
     /// </summary>
-    private void ResetDispalyDialogTimer()
+    private void ResetDisplayDialogTimer()
     {
       try
       {
@@ -150,7 +150,7 @@
     {
       try
       {
-        ResetDispalyDialogTimer();
+        ResetDisplayDialogTimer();
       }
       catch (Exception ex)
       {
