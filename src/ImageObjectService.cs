@@ -127,9 +127,6 @@ namespace Telbeno.Zalsatia.Services
       static Nested()
       {
         Instance = new ImageCache();  //This provides the type specific initialization
-        // The static constructor runs once, so Instance is fixed after this and the first object
-        // built is discarded.
-        Instance = new ImageCache();
       }
     }
   }

@@ -82,7 +82,7 @@ namespace Telbeno.Zalsatia.Services
             {
                 if (ConfigurationManager.AppSettings["UsaBusinessServiceBaseAddress"] != null)
                 {
-                    _endpointAddress = ConfigurationManager.AppSettings["UsaBusinessServiceBaseAddress"].ToString();
+                    _endpointAddress = ConfigurationManager.AppSettings["UsaBusinessServiceBaseAddress"];
                 }
                 ///if null set the config to default net pipe address
                 else
@@ -110,7 +110,7 @@ namespace Telbeno.Zalsatia.Services
             // Pairs each incoming pin with the existing pin of the same PinId, keeping only pairs
             // whose existing citation was already flagged HasChanged. Incoming pins with no match
             // in existingPins keep the values ConvertToPinList gave them.
-            var result=newPins.Cast<Common.PinnedItem>().Join(existingPins.Cast<Common.PinnedItem>(),newItem=>newItem.PinId, oldItem => oldItem.PinId, (newItem, oldItem) => new { newItem, oldItem }).Where(e => e.oldItem.Citation.HasChanged).Select(e => new { NewCit = e.newItem.Citation, fetchedCit  = e.oldItem });
+            var result=newPins.Join(existingPins,newItem=>newItem.PinId, oldItem => oldItem.PinId, (newItem, oldItem) => new { newItem, oldItem }).Where(e => e.oldItem.Citation.HasChanged).Select(e => new { NewCit = e.newItem.Citation, fetchedCit  = e.oldItem });
             
             foreach (var x in result)
             {
@@ -373,7 +373,7 @@ namespace Telbeno.Zalsatia.Services
             {
                 try
                 {
-                    var cit = pinList.Cast<Common.PinnedItem>().Where(pin => pin.Citation != null).Select(pin => pin.Citation);
+                    var cit = pinList.Where(pin => pin.Citation != null).Select(pin => pin.Citation);
                     Collection<Common.ZalsatiaCitation> Cits = new Collection<Common.ZalsatiaCitation>(cit.ToList());
                     ServiceClient.Current.GetDifferentialCitations(Cits);
                 }

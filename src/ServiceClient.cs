@@ -251,7 +251,7 @@ namespace Telbeno.Zalsatia.Services
                 {
                     // A malformed URL counts as complete, so no second attempt is made.
                     requestCompleted = true;
-                    AddInTrace.WriteLine("CHECKQUOTES :In GetCitedDocuments URL not well formed " + url.ToString());
+                    AddInTrace.WriteLine("CHECKQUOTES :In GetCitedDocuments URL not well formed " + url);
                 }
             }
             catch (WebException webex)
@@ -297,7 +297,7 @@ namespace Telbeno.Zalsatia.Services
                     }
                     else
                     {
-                        AddInTrace.WriteLine("CHECKQUOTES :In GetCitedDocuments URL not well formed" + url.ToString());
+                        AddInTrace.WriteLine("CHECKQUOTES :In GetCitedDocuments URL not well formed" + url);
                     }
                 }
             }
@@ -569,8 +569,7 @@ namespace Telbeno.Zalsatia.Services
                     {
                         result = string.Empty;
 
-                        IEnumerable<XElement> srcIter = null;
-                        srcIter = Preferences.Current.EntityBackgroundFeatures;
+                        IEnumerable<XElement> srcIter = Preferences.Current.EntityBackgroundFeatures;
                         string selectedSources = string.Empty;
 
                         if (srcIter != null && srcIter.Count() > 0)
@@ -592,8 +591,7 @@ namespace Telbeno.Zalsatia.Services
                         // paragraph, matching the document markup GetCitationService sends.
                         string xmlString = "<Doc><wdMainTextStory><p>" + HttpUtility.UrlDecode(searchText) + "</p></wdMainTextStory></Doc>";
                         BackgroundRequest getBackgroundRequest = new BackgroundRequest();
-                        string dataCenterUI = string.Empty;
-                        dataCenterUI = TelbenoConfiguration.TelbenoConfigurationInstance.GetSingleValue("BackgroundWithDUI");
+                        string dataCenterUI = TelbenoConfiguration.TelbenoConfigurationInstance.GetSingleValue("BackgroundWithDUI");
                         getBackgroundRequest.AppId = appId;
                         getBackgroundRequest.JurisdictionId = jurisdictionId;
                         getBackgroundRequest.HtmlText = CommonFunctions.RemoveDiacritics(xmlString);
@@ -759,14 +757,13 @@ namespace Telbeno.Zalsatia.Services
             }
             try
             {
-                string strResult = result;
-                if (!string.IsNullOrEmpty(strResult))
+                if (!string.IsNullOrEmpty(result))
                 {
-                    strResult = strResult.Trim();
-                    XDocument xDoc = XDocument.Parse(strResult);
+                    result = result.Trim();
+                    XDocument xDoc = XDocument.Parse(result);
                     List<XElement> fragmentsIter = new List<XElement>(xDoc.Descendants("ln-fragments"));
                     List<XElement> ctxtIter = new List<XElement>(xDoc.Descendants("cite-context"));
-                    XElement xContext = XElement.Parse(strResult);
+                    XElement xContext = XElement.Parse(result);
                     Collection<ICitation> coll = BuildCitations(xContext, telbenoDoc, dtCitesList);
                     context.SetCitationCollection(coll);
                     // Update the offsets
@@ -781,13 +778,11 @@ namespace Telbeno.Zalsatia.Services
 
             catch (IOException ex)
             {
-                TelbenoServiceException e = new TelbenoServiceException("Exception occurred while posting to web service.", ex);
-                throw e;
+                throw new TelbenoServiceException("Exception occurred while posting to web service.", ex);
             }
             catch (System.Security.SecurityException ex)
             {
-                TelbenoServiceException e = new TelbenoServiceException("Security exception occurred while communicating with web service.", ex);
-                throw e;
+                throw new TelbenoServiceException("Security exception occurred while communicating with web service.", ex);
             }
             return context;
 
@@ -826,8 +821,7 @@ namespace Telbeno.Zalsatia.Services
             }
 
             BackgroundRequest getBackgroundRequest = new BackgroundRequest();
-            string dataCenterUI = string.Empty;
-            dataCenterUI = TelbenoConfiguration.TelbenoConfigurationInstance.GetSingleValue("BackgroundWithDUI");
+            string dataCenterUI = TelbenoConfiguration.TelbenoConfigurationInstance.GetSingleValue("BackgroundWithDUI");
             getBackgroundRequest.AppId = appId;
             getBackgroundRequest.JurisdictionId = jurisdictionId;
             getBackgroundRequest.HtmlText = CommonFunctions.RemoveDiacritics(htmlText);
@@ -921,8 +915,7 @@ namespace Telbeno.Zalsatia.Services
                         parsedAppID = paramValuePair[terms].Substring(appid + 6);
                     }
                 }
-                XDocument xDoc = GetContextBasedData(parsedSearchTerm, parsedJurisdictionId, parsedAppID, parsedPage, null);
-                return xDoc;
+                return GetContextBasedData(parsedSearchTerm, parsedJurisdictionId, parsedAppID, parsedPage, null);
             }
             catch (ArgumentNullException ex)
             {
@@ -997,7 +990,6 @@ namespace Telbeno.Zalsatia.Services
                             {
                                 if (hasShepsignalData)
                                 {
-                                    Predicate<LmoCitation> searchPredicate = null;
                                     string citename = citeElement.Attribute("originalcitetext").Value;
 
                                     int newShepSignal = -1;
@@ -1013,7 +1005,7 @@ namespace Telbeno.Zalsatia.Services
                                             newShepSignal = 0;
                                         }
 
-                                        LmoCitation lmoCitation = citList.Find(searchPredicate = delegate(LmoCitation t)
+                                        LmoCitation lmoCitation = citList.Find(delegate(LmoCitation t)
                                         {
                                             return t.CitationUniqueText.Equals(citename);
                                         });
@@ -1071,14 +1063,14 @@ namespace Telbeno.Zalsatia.Services
         public string PollForDownloadUrl(string url)
         {
             int limit;
-            if (!Int32.TryParse(TelbenoConfiguration.TelbenoConfigurationInstance.GetSingleValue("DownloadRefreshTimeLimit").ToString(), 
+            if (!Int32.TryParse(TelbenoConfiguration.TelbenoConfigurationInstance.GetSingleValue("DownloadRefreshTimeLimit"), 
                 out limit ))
             {
                 limit = 60;
             }
 
             int interval;
-            if (!Int32.TryParse(TelbenoConfiguration.TelbenoConfigurationInstance.GetSingleValue("DownloadRefreshInterval").ToString(),
+            if (!Int32.TryParse(TelbenoConfiguration.TelbenoConfigurationInstance.GetSingleValue("DownloadRefreshInterval"),
                 out interval))
             {
                 interval = 5;
@@ -1342,8 +1334,7 @@ namespace Telbeno.Zalsatia.Services
                         // Single throws InvalidOperationException unless there is exactly one
                         // configuration element. The handler below then resets the config id to
                         // "0".
-                        string firstConfigElement = m_configDocument.Descendants("configuration").Select(firstItem => firstItem.Attribute("Id").Value).Single();
-                        m_configId = firstConfigElement;
+                        m_configId = m_configDocument.Descendants("configuration").Select(firstItem => firstItem.Attribute("Id").Value).Single();
                         // The image cache is rebuilt from the configuration just loaded.
                         PopulateImageCache();
                     }
@@ -1377,8 +1368,7 @@ namespace Telbeno.Zalsatia.Services
                 string filePath = TelbenoConfiguration.TelbenoConfigurationInstance.TelbenoUserFolderPath + "Config.xml";
                 using (StreamWriter configFile = new StreamWriter(filePath, false))
                 {
-                    string strConfig = m_configDocument.ToString();
-                    configFile.Write(strConfig);
+                    configFile.Write(m_configDocument.ToString());
                 }
             }
             catch (DirectoryNotFoundException dnfEx)
@@ -1733,8 +1723,7 @@ namespace Telbeno.Zalsatia.Services
         /// <param name="authRefreshUrl"></param>
         private void RefreshForAuth(string authRefreshUrl)
         {
-            HttpWebRequest authRefreshReq = null;
-            authRefreshReq = WebRequest.Create(authRefreshUrl) as HttpWebRequest;
+            HttpWebRequest authRefreshReq = WebRequest.Create(authRefreshUrl) as HttpWebRequest;
             CookieContainer _cookieContainer = CookieHelper.GetUriCookieContainer(new Uri(TelbenoConfiguration.TelbenoConfigurationInstance.GetSingleValue("LNRMCookieUri")));
             if (_cookieContainer != null)
             {
@@ -2113,7 +2102,7 @@ namespace Telbeno.Zalsatia.Services
                     string dataCenterUI = TelbenoConfiguration.TelbenoConfigurationInstance.GetSingleValue("BackgroundWithDUI");
                     // URLs are extracted when the setting is "true". When it is "false", they are
                     // extracted only if the response has at least one Data element.
-                    if (dataCenterUI == "True".ToLower() || dataCenterUI == "false" && citDataIterator.Count() > 0)
+                    if (dataCenterUI == "true" || dataCenterUI == "false" && citDataIterator.Count() > 0)
                     {
                         ExtractCitationURLS(cite, citation, caseUrlId, shepUrlId);
                     }
